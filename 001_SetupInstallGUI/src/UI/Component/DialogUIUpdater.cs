@@ -1,0 +1,6 @@
+using MaterialDesignThemes.Wpf;
+
+
+namespace SetupInstallGUI.UI.Component
+{
+}

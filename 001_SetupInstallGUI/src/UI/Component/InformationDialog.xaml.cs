@@ -1,0 +1,116 @@
+using System;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Media;
+using MaterialDesignThemes.Wpf;
+
+namespace SetupInstallGUI.UI.Component
+{
+    /// <summary>
+    /// These callbacks let a background task change the dialog's text and icon; both marshal onto
+    /// the UI thread.
+    /// </summary>
+    public class DialogUIUpdater
+    {
+        public Action<string>? UpdateMessage { get; init; }
+        public Action<PackIconKind, Color?>? UpdateIcon { get; init; }
+    }
+
+    public partial class InformationDialog : Window
+    {
+        public IBackgroundTaskOfInformationDialog? BackgroundTask { get; internal set; } = null;
+
+        private bool _backgroundTaskFinished = false;
+
+        public InformationDialog(string messageText, IBackgroundTaskOfInformationDialog? bgTask = null
+            , PackIconKind icon = PackIconKind.AlertCircleOutline
+            , string? buttonLabel = null
+            , Window? ownerWindow = null
+            , bool isResizable = false
+            )
+        {
+            InitializeComponent();
+
+            ResizeMode = isResizable ? ResizeMode.CanResize : ResizeMode.NoResize;
+
+            Title = ZalriTro.Localization.MainWindow_WindowTitle;
+            MessageBlock.Text = messageText;
+            MessageIcon.Kind = icon;
+            BackgroundTask = bgTask;
+
+            this.Closed += new EventHandler(InformationDialog_Closed);
+
+            CancelButton.Content = buttonLabel ?? ZalriTro.Localization.StartPage_Cancel;
+
+            this.Loaded += CheckingInfoDialog_Loaded;
+
+            if (ownerWindow != null)
+            {
+                this.Owner = ownerWindow;
+                WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            }
+        }
+
+        /// <summary>
+        /// Closing before the task finishes, by the button or the close box, only raises
+        /// DialogIsCancelled; the task must check that flag itself to stop.
+        /// </summary>
+        private void InformationDialog_Closed(object? sender, EventArgs e)
+        {
+            if (BackgroundTask != null && !_backgroundTaskFinished)
+            {
+                BackgroundTask.DialogIsCancelled = true;
+                return;
+            }
+        }
+
+        /// <summary>
+        /// The task starts only after the window is shown, so its first updates have a visible
+        /// dialog to change.
+        /// </summary>
+        private void CheckingInfoDialog_Loaded(object sender, RoutedEventArgs e)
+        {
+            if (BackgroundTask == null)
+            {
+                return;
+            }
+
+            // The task runs off the UI thread, so every control access inside it goes through
+            // Dispatcher.Invoke.
+            Task.Run(async () =>
+            {
+                await BackgroundTask?.PerformBackgroundTask(new DialogUIUpdater()
+                {
+                    UpdateIcon = (PackIconKind icon, Color? color) =>
+                    {
+                        this.Dispatcher.Invoke(() =>
+                        {
+                            MessageIcon!.Kind = icon;
+                            if (color.HasValue) MessageIcon.Foreground = new SolidColorBrush(color.Value);
+                        });
+                    },
+                    UpdateMessage = (string text) =>
+                    {
+                        this.Dispatcher.Invoke(() =>
+                        {
+                            MessageBlock.Text = text;
+                        });
+                    },
+                })!;
+                // This flag is set before the dialog closes itself, so InformationDialog_Closed
+                // does not report a cancel for a finished task.
+                _backgroundTaskFinished = true;
+
+                this.Dispatcher.Invoke(() =>
+                {
+                    Window.GetWindow(this).Close();
+                });
+            });
+        }
+
+        private void Button_Click(object sender, RoutedEventArgs e)
+        {
+            Window.GetWindow(this).Close();
+        }
+    }
+}

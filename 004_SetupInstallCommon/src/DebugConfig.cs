@@ -1,0 +1,90 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using NLog;
+using YamlDotNet.Serialization;
+using YamlDotNet.Serialization.NamingConventions;
+
+#nullable enable
+
+namespace SetupInstallCommon;
+
+/// <summary>
+/// YAML-loaded debug config
+/// </summary>
+/// <example>
+/// <code>
+/// debug:
+///   installer:
+///     showInstallerLocationPopup: true
+///     rollback:
+///       validateInstallFootprint: false
+///   shared:
+///     openLinkOnError: https://www.google.com
+///   agent: {}
+/// </code>
+/// </example>
+public record DebugConfig
+{
+    /// <summary>
+    /// path to debug config file. Won't be set by Yaml and will be set by argument.
+    /// Can help about write-back
+    /// </summary>
+    [YamlIgnore] public string? DebugConfigFilePath { get; set; } = null;
+    public InstallerDebugConfig Installer { get; set; } = new();
+    public AgentDebugConfig Agent { get; set; } = new();
+    public SharedDebugConfig Shared { get; set; } = new();
+
+    /// <summary>
+    /// Never throws: a null, empty, missing or unreadable path all yield defaults.
+    /// </summary>
+    public static DebugConfig Load(string? path)
+    {
+        if (string.IsNullOrEmpty(path))
+            return new DebugConfig();
+
+        var logger = LogManager.GetLogger("InstallerDefaultLogger");
+
+        if (!File.Exists(path))
+        {
+            logger.Warn($"Debug config {path} is not found. Use default values.");
+            return new DebugConfig();
+        }
+
+        try
+        {
+            var yaml = File.ReadAllText(path);
+            // No naming convention is configured, so YAML keys must match property names exactly;
+            // the lower-case keys shown in the example would not bind and unknown keys make
+            // deserialization fail.
+            var deserializer = new DeserializerBuilder()
+                .Build();
+
+            var result = deserializer.Deserialize<DebugConfig>(yaml);
+            // Set after deserialization because the property is YamlIgnored.
+            result.DebugConfigFilePath = path;
+            logger.Info($"Loaded debug config: {result}");
+            return result;
+        }
+        catch (Exception)
+        {
+            logger.Error($"Failed to load debug config from {path}. Use default values.");
+            return new DebugConfig();
+        }
+    }
+
+    /// <summary>
+    /// Null properties are omitted; DebugConfigFilePath is never written because it is ignored.
+    /// </summary>
+    public void WriteToFile(string path)
+    {
+        var serializer = new SerializerBuilder()
+            .ConfigureDefaultValuesHandling(
+                DefaultValuesHandling.OmitNull
+            )
+            .Build();
+        var yaml = serializer.Serialize(this);
+
+        File.WriteAllText(path, yaml);
+    }
+}
