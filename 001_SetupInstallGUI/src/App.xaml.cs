@@ -1,8 +1,6 @@
 using SetupInstallCommon;
-using SetupInstallGUI.Entity;
 using SetupInstallGUI.Logcorector;
 using SetupInstallGUI.Logic;
-using SetupInstallGUI.Source.Logic;
 using SetupInstallGUI.UI.Component;
 using SetupInstallVSTO;
 using System.Security.Principal;

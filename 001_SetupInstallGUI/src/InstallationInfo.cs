@@ -1,3 +1,4 @@
+using System.IO;
 using NLog;
 using SetupInstallCommon;
 using SetupInstallVSTO;

@@ -7,8 +7,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
-using ZalriTro;
-using SetupInstallCommon.Logging;
+using Localization = ZalriTro.Localization;
+using static SetupInstallCommon.Logging;
 using SetupInstallGUI.UI;
 using SetupInstallGUI.UI.Component;
 
@@ -146,7 +146,7 @@ public partial class MainWindow : Window
         if (buttonType == SplashScreenButton.Uninstall)
             frame.Source = new Uri("UI/UninstallStartpage.xaml", UriKind.Relative);
         else
-            frame.Source = new Uri("UI/StartPage.xaml", UriKind.Relative);
+            frame.Source = new Uri("StartPage.xaml", UriKind.Relative);
     }
 
     private void MaximizeButton_Click(object sender, RoutedEventArgs e)
@@ -243,7 +243,7 @@ public partial class MainWindow : Window
                 Dispatcher,
                 Localization.ProcessPage_CancelInstallation,
                 Localization.Back,
-                this) == WarningMessageDialogResult.Primary)
+                this) == WarningDialogResult.OK)
         {
             // _canCancel is checked again after the modal dialog because
             // RequestToDisableCancelButton can clear it while the dialog is open.

@@ -29,9 +29,9 @@ namespace SetupInstallGUI
         {
             InitializeComponent();
 
-            // The local MSI installer hides the proxy options because it does not use the web
+            // The local installer hides the proxy options because it does not use the web
             // service.
-            if (Utility.GetInstallerType() == Util.InstallerType.LocalMSI)
+            if (FixedConfig.IsLocalInstaller())
                 ProxyOptionsPanel.Visibility = Visibility.Collapsed;
 
             Util.SetAppLanguageFromSystem();
@@ -289,9 +289,9 @@ namespace SetupInstallGUI
 
         private Task<bool> IsEmailRequriedWithDialog()
         {
-            // A local MSI install never asks the web service and always reports that no e-mail is
+            // A local installer never asks the web service and always reports that no e-mail is
             // needed.
-            if (SetupInstallVSTO.Utility.GetInstallerLocation() == InstallerLocation.LocalMSI)
+            if (FixedConfig.IsLocalInstaller())
                 return Task.FromResult(false);
             return RunWithProgressDialog(string.Format(ZalriTro.Localization.Warnings_CheckingEmailRequiredMessage, 30), IsEmailRequried);
         }
@@ -403,7 +403,7 @@ namespace SetupInstallGUI
                     var result = await RegistrationManager.Instance.CheckEmailRequiredChannel(Properties.Resources.Channel);
                     return result;
                 }
-                catch (Exception ex) when (Util.TryExtractTimeoutException(ex, ref timeoutException))
+                catch (Exception ex) when (Util.TryExtractTimeoutException(ex, out timeoutException))
                 {
                     _logger.Warn(timeoutException, "A timeout occurred.");
                     if (i + 1 >= s_retryCountForCheckingEmailRequired)

@@ -442,6 +442,12 @@ namespace ZalriTro {
             }
         }
         
+        public static string Warnings_ErrorNoResponseFromWebAPI {
+            get {
+                return ResourceManager.GetString("Warnings_ErrorNoResponseFromWebAPI", resourceCulture);
+            }
+        }
+        
         public static string Warnings_RecheckingWordIsClosedMessage {
             get {
                 return ResourceManager.GetString("Warnings_RecheckingWordIsClosedMessage", resourceCulture);

@@ -1,5 +1,4 @@
 using ZalriTro;
-using Microsoft.Win32.TaskScheduler;
 using NLog;
 using SetupInstallCommon;
 using System;

@@ -15,7 +15,6 @@ using System.Xml;
 using System.Xml.Serialization;
 using System.IO.Compression;
 using Newtonsoft.Json;
-using SetupInstallCommon.Controller.VstoMigrationController;
 using System.Runtime.Loader;
 using System.Threading.Tasks;
 
@@ -174,6 +173,7 @@ public partial class Util
     {
         TaskScheduler = 0,
         Startup = 1,
+        Service = TaskScheduler,
     }
 
     public static Process ExecuteBytesFileAndWait(string title, string arguments, byte[] bytes)

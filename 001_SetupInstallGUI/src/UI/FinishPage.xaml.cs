@@ -8,7 +8,7 @@ using Microsoft.Win32;
 using NLog;
 
 using SetupInstallCommon;
-using SetupInstallCommon.Logging;
+using static SetupInstallCommon.Logging;
 
 using SetupInstallGUI.Logcorector;
 
@@ -24,13 +24,13 @@ public partial class FinishPage : Page
     private readonly CustomTarget _customTarget;
 
     /// <summary>
-    /// A success result takes precedence over isCanceledByUser; the error message is shown only
+    /// A success result takes precedence over isCanceled; the error message is shown only
     /// when neither applies.
     /// </summary>
-    public FinishPage(bool isInstall, bool isSuccessed, LogCorrector logCorrector, CustomTarget customTarget, string errMsg = null, bool isCanceledByUser = false)
+    public FinishPage(bool isInstall, bool installationSucceeded, LogCorrector logCorrector, CustomTarget customTarget, string errMsg = null, bool isCanceled = false)
     {
         this._isInstall = isInstall;
-        this._isSuccess = isSuccessed;
+        this._isSuccess = installationSucceeded;
         this._logCorrector = logCorrector;
         this._customTarget = customTarget;
 
@@ -41,7 +41,7 @@ public partial class FinishPage : Page
             this.ResultLabel.Text = string.Format(ZalriTro.Localization.FinishPage_FinishMessage, this.GetTitle());
             this.ErrorMessage.Visibility = Visibility.Collapsed;
         }
-        else if (isCanceledByUser)
+        else if (isCanceled)
         {
             this.ResultLabel.Text = ZalriTro.Localization.FinishPage_InstallWasCanceled;
             this.ErrorMessage.Visibility = Visibility.Collapsed;

@@ -9,7 +9,7 @@ using System.Windows.Input;
 using NLog;
 
 using SetupInstallCommon;
-using SetupInstallCommon.Logging;
+using static SetupInstallCommon.Logging;
 
 using SetupInstallGUI.Logcorector;
 using SetupInstallGUI.Logic;

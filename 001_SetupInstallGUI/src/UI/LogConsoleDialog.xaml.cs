@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 
-using SetupInstallCommon.Logging;
+using static SetupInstallCommon.Logging;
 
 using SetupInstallGUI.Logcorector;
 

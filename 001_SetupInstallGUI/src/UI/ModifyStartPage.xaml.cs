@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 
-using ZalriTro;
+using Localization = ZalriTro.Localization;
 
 using NLog;
 

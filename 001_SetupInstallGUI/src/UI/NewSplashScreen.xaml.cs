@@ -1,8 +1,4 @@
-using DrasaTorDataTypes.IPC;
-using QuateTec;
-using ZalriTro;
-using SetupInstallGUI.Controllers;
-using SetupInstallGUI.ExtensionMethods;
+using Localization = ZalriTro.Localization;
 using SetupInstallGUI.Logic;
 using System;
 using System.Collections.Concurrent;

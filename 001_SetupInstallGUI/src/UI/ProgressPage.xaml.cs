@@ -770,6 +770,6 @@ namespace SetupInstallGUI.UI
         /// Cancel is offered only for per-user installs. It is never offered during uninstall.
         /// </summary>
         public bool IsCancellationEnabled =>
-            _isInstall && Utility.GetInstallerType() == InstallerType.PerUser;
+            _isInstall && Utility.GetInstallerLocation() == InstallerLocation.PerUser;
     }
 }

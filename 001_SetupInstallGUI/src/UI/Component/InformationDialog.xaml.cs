@@ -25,7 +25,7 @@ namespace SetupInstallGUI.UI.Component
         public InformationDialog(string messageText, IBackgroundTaskOfInformationDialog? bgTask = null
             , PackIconKind icon = PackIconKind.AlertCircleOutline
             , string? buttonLabel = null
-            , Window? ownerWindow = null
+            , Window? owner = null
             , bool isResizable = false
             )
         {
@@ -44,9 +44,9 @@ namespace SetupInstallGUI.UI.Component
 
             this.Loaded += CheckingInfoDialog_Loaded;
 
-            if (ownerWindow != null)
+            if (owner != null)
             {
-                this.Owner = ownerWindow;
+                this.Owner = owner;
                 WindowStartupLocation = WindowStartupLocation.CenterOwner;
             }
         }

@@ -7,6 +7,7 @@ namespace SetupInstallGUI.UI.Component
     {
         OK,
         Cancel,
-        ThirdButton
+        ThirdButton,
+        FirstButton = OK
     }
 }
