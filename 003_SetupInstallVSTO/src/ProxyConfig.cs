@@ -16,7 +16,10 @@ namespace SetupInstallVSTO
 
         private string? Password { get; set; }
 
-        private ProxyConfig()
+        /// <summary>
+        /// For the YAML reader.
+        /// </summary>
+        public ProxyConfig()
         {
         }
 

@@ -64,7 +64,7 @@ public static class Logging
     /// </summary>
     public static void EnableLogfileOutput(string loggerName, string filePath)
     {
-        var target = GetOrAddTarget(loggerName, "Logfile", LogLevel.Trace, name => new FileTarget(name) { Layout = DefaultLayout });
+        var target = GetOrAddTarget(loggerName, "Logfile", LogLevel.Trace, name => new FileTarget(name) { Layout = DefaultLayout, FileName = filePath });
         target.FileName = filePath;
     }
 
