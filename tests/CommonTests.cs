@@ -92,7 +92,7 @@ public class DebugConfigTests : IDisposable
     {
         var mock = Path.Combine(_dir, "mock");
         var path = Path.Combine(_dir, "debug.yaml");
-        File.WriteAllText(path, $"Installer:\n  Channel: TestChannel\nShared:\n  MockInstallFolder: {mock}\n");
+        File.WriteAllText(path, $"Installer:\n  Channel: TestChannel\nShared:\n  MockInstallFolder: {mock}\n  InstallerLocation: permachine\n");
 
         GlobalDebugManager.GetManager().Initialize(DebugConfig.Load(path));
 
@@ -100,6 +100,7 @@ public class DebugConfigTests : IDisposable
         Assert.Equal(mock, Util.GetDrasaTorRootPath(Util.InstallerLocation.PerUser, true));
         Assert.Equal(Path.Combine(mock, "Programs"), Util.GetProgramsPath(Util.InstallerLocation.PerMachine, true));
         Assert.Equal(Util.InstallerLocation.Debug, Util.GetInstallLocationFromAgentPath("/anywhere/DrasaTorAgent.exe"));
+        Assert.Equal(Util.InstallerLocation.PerMachine, SetupInstallVSTO.Utility.GetInstallerLocation());
         Assert.Equal("TestChannel", SetupInstallVSTO.Utility.GetChannel());
     }
 
@@ -113,6 +114,7 @@ public class DebugConfigTests : IDisposable
 
         Assert.False(GlobalDebugManager.GetManager().IsDebugMode);
         Assert.False(GlobalDebugManager.GetSharedConfigManager().HasDebugInstallFolderSet);
+        Assert.Equal(Util.InstallerLocation.PerUser, SetupInstallVSTO.Utility.GetInstallerLocation());
         Assert.Equal("IxriNia", SetupInstallVSTO.Utility.GetChannel());
     }
 
