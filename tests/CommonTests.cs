@@ -105,6 +105,19 @@ public class DebugConfigTests : IDisposable
     }
 
     [Fact]
+    public void DocumentedFormatWithADebugRootIsLoaded()
+    {
+        var mock = Path.Combine(_dir, "mock");
+        var path = Path.Combine(_dir, "debug.yaml");
+        File.WriteAllText(path, $"debug:\n  installer:\n    channel: TestChannel\n    showInstallerLocationPopup: true\n  shared:\n    mockInstallFolder: {mock}\n  agent: {{}}\n");
+
+        var config = DebugConfig.Load(path);
+
+        Assert.Equal("TestChannel", config.Installer.Channel);
+        Assert.Equal(mock, config.Shared.MockInstallFolder);
+    }
+
+    [Fact]
     public void BrokenConfigGivesTheDefaults()
     {
         var path = Path.Combine(_dir, "broken.yaml");

@@ -218,6 +218,21 @@ public class QuateTecTests
     }
 
     [Fact]
+    public async Task FailedOfflineInstallIsReverted()
+    {
+        using var folder = new DebugInstallFolder("Installer:\n  InstallerType: AgentOffline\n", ["/startup", "/skip-certificateValidation"]);
+        var programs = Path.Combine(folder.InstallRoot, "Programs");
+        Directory.CreateDirectory(Path.Combine(programs, "agent"));
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "stubs", "DrasaTorAgent.exe"), Path.Combine(programs, "agent", "DrasaTorAgent.exe"));
+
+        // Writing the offline flag to the registry fails here, after the agent was prepared.
+        var rc = await new QuateTec(NetworkFactory.Create(null)).Execute(folder.Options, CancellationToken.None);
+
+        Assert.Equal(-1, rc);
+        Assert.False(Directory.Exists(programs));
+    }
+
+    [Fact]
     public void PrivilegeRuleFollowsTheInstallerLocation()
     {
         // No Windows identity here, so the process counts as a non-administrator.

@@ -140,8 +140,6 @@ namespace SetupInstallGUI
                             return;
                         }
 
-                        ExitStatusLogger.StopMeasuringInstallStepTime(ExitStatusLogger.InstallStep.WholeInstallation);
-
                         exitCode = await ManualInstallerLogic.Install(options, token);
 
                         if (exitCode != 0)
@@ -158,14 +156,16 @@ namespace SetupInstallGUI
                             logger.Error("Failed to execute PostInstallLogic");
                             return;
                         }
+                        ExitStatusLogger.StopMeasuringInstallStepTime(ExitStatusLogger.InstallStep.WholeInstallation);
                         ExitStatusLogger.SetExitStatus(ExitStatusLogger.ExitStatus.Success, operationType, $@"exitCode = {exitCode}");
                     }
                 }
 
                 catch (Exception exc)
                 {
-                    // The returned exitCode is whatever the last completed step set, or 1 if none
-                    // had set it.
+                    // A step that throws fails the run with exit code 1, even after earlier steps
+                    // returned 0.
+                    exitCode = 1;
                     ExitStatusLogger.SetExitStatus(ExitStatusLogger.ExitStatus.UnknownError, operationType, $@"exception thrown: " + exc.Message + "\n" + exc.StackTrace, "Exception");
                     logger.Error("Unknown error happened!! message: " + exc.Message + "\n" + exc.StackTrace);
                     return;

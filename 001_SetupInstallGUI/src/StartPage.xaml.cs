@@ -87,7 +87,8 @@ namespace SetupInstallGUI
 
         private void OnKeyUp(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Enter)
+            // Enter acts as Start only while Start is enabled, so it cannot start a second check.
+            if (e.Key == Key.Enter && StartButton.IsEnabled)
             {
                 e.Handled = true;
                 InstallButton_Click(sender, e);

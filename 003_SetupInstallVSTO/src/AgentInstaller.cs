@@ -71,12 +71,17 @@ namespace SetupInstallVSTO
 
             // If we use a network path, copy the file locally to avoid slow full/partial traversals
             System.Uri agentUriPath = new System.Uri(agentPath);
-            // The helper is run from a local copy when the path is UNC; the signature check above
-            // was made on the network file, not on this copy.
+            // The helper is run from a local copy when the path is UNC; that copy is checked
+            // again, since the network file may have changed after the check above.
             if (agentUriPath.IsUnc)
             {
                 string localAgentPath = GetAgentFilePath(InstallerLocation.LocalApplicationData, true);
                 CopyFileSafety(agentPath, localAgentPath);
+                if (!Util.IsDebug() && !SignatureVerifier.Verify(localAgentPath, isOffline, s_logger))
+                {
+                    LogError("The signature of the agent is not valid. Path:" + Util.MaskUserNameInUserProfileRelatedPath(localAgentPath), null);
+                    return false;
+                }
                 ExecuteAgentInstallCommand(localAgentPath, type, debugConfigPath, skipValidateTask, skipRegisterTask);
             }
             else

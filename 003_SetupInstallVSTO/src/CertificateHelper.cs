@@ -181,8 +181,8 @@ namespace SetupInstallVSTO
 
         private static bool VerifyCertificates(string thumbprint, List<string> certificateThumbprintLists, bool isOfflineValidation)
         {
-            // validOnly lookup means an expired signing certificate reads as "not found" and the
-            // check fails.
+            // The lookup finds the certificate valid or not; the chain build below decides
+            // validity, online or offline.
             var drasaTorCert = GetCertificate(thumbprint, StoreName.TrustedPublisher);
             if (drasaTorCert == null)
             {
@@ -287,9 +287,9 @@ namespace SetupInstallVSTO
             using (var store = new X509Store(storeName, SetupInstallCommon.Util.GetStoreLocation(Utility.GetInstallerLocation())))
             {
                 store.Open(OpenFlags.ReadOnly);
-                // validOnly is true here too, so the result matches what AddCertificateToStore
-                // treats as installed.
-                var certificates = store.Certificates.Find(X509FindType.FindByThumbprint, thumbPrint, true);
+                // validOnly is false: a certificate that does not validate yet, e.g. without
+                // network access, still counts as present.
+                var certificates = store.Certificates.Find(X509FindType.FindByThumbprint, thumbPrint, false);
                 if (certificates == null || certificates.Count == 0)
                 {
                     return null;

@@ -174,7 +174,7 @@ public class ClickonceInstaller
             if (!string.IsNullOrEmpty(url) && url.Contains(".vsto"))
             {
                 s_logger.Info("deleting " + url);
-                var proc = new Process
+                using var proc = new Process
                 {
                     StartInfo = { Arguments = "/uninstall " + url + " /silent", FileName = s_vstoInstallerPath, UseShellExecute = true }
                 };
@@ -309,13 +309,23 @@ public class ClickonceInstaller
             proc.WaitForExit();
             return proc;
         }
-        var proc = ExecuteVSTOInstall();
-        // Logs are read and registry values restored only on failure. On success the temp files
-        // stay and LogFilePath keeps pointing at them.
+        Process proc;
+        string log;
+        try
+        {
+            proc = ExecuteVSTOInstall();
+        }
+        finally
+        {
+            // After every run, also one that succeeds or cannot start, the logs are read, the
+            // registry values restored and the temp files deleted; the log is written out only
+            // on failure.
+            log = GetVSTOLogContent(logView32);
+            log += GetVSTOLogContent(logView64);
+        }
+        using var _ = proc;
         if (proc.ExitCode != 0)
         {
-            var log = GetVSTOLogContent(logView32);
-            log += GetVSTOLogContent(logView64);
             s_logger.Warn($"Done with exit code: {proc.ExitCode}.\n{log}");
 
         }
@@ -357,7 +367,7 @@ public class ClickonceInstaller
         s_logger.Info("Pre-installation is executed.");
 
         var arg = "/install " + url + "?id=" + id + (isSilent ? " /silent" : "");
-        var proc = new Process
+        using var proc = new Process
         {
             StartInfo = { Arguments = arg, FileName = s_vstoInstallerPath, UseShellExecute = true }
         };

@@ -320,14 +320,13 @@ namespace SetupInstallVSTO
                     // A value option takes the next token even if it starts with "/". When it is
                     // the last token, its value is null.
                     var nextStringToParse = args.Length > i + 1 ? args[i + 1] : null;
-                    // Dictionary.Add throws on a repeated option, for example "/silent /silent".
-                    // That exception is not caught here.
-                    argsParsed.Add(args[i], nextStringToParse);
+                    // A repeated option, for example "/log a /log b", keeps its last value.
+                    argsParsed[args[i]] = nextStringToParse;
                     i++;
                 }
                 else
                 {
-                    argsParsed.Add(args[i], null);
+                    argsParsed[args[i]] = null;
                 }
             }
 

@@ -27,8 +27,8 @@ namespace SetupInstallVSTO
         // The Info line omits the paths; they appear only at Trace level.
         s_logger.Info("Copy the agent file from agentPath to destinationPath.");
         s_logger.Trace($"Copy the agent file from {dl} to {destinationPath}.");
-        // File.Copy without overwrite throws if destinationPath already exists.
-        File.Copy(dl, destinationPath);
+        // A file already at destinationPath, e.g. from an earlier run, is overwritten.
+        File.Copy(dl, destinationPath, true);
         return Task.CompletedTask;
       }
 

@@ -304,11 +304,12 @@ namespace SetupInstallVSTO
                 s_logger.Error(ex);
                 try
                 {
-                    // Unlike the online path, this branch only logs the revert and does not call
-                    // UnInstall, so a failed offline install is left in place.
+                    // As on the online path, the revert is a full uninstall that keeps setting
+                    // files; the task-scheduler skip flag is true as everywhere in offline mode.
                     if (options.SkipRevertOnError == false)
                     {
                         s_logger.Info("Revert DrasaTor Installation because error occurred.");
+                        AgentInstaller.UnInstall(agentType, true, true, false);
                     }
                 }
                 catch (Exception ex2)

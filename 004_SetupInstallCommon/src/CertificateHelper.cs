@@ -386,8 +386,9 @@ public static class CertificateHelper
             using var store = new X509Store(storeName, Util.GetStoreLocation(installerLocation));
             store.Open(OpenFlags.ReadOnly);
 
-            // Retrieve certificates from the store that match the thumbprint
-            var collection = store.Certificates.Find(X509FindType.FindByThumbprint, thumbPrint, true);
+            // Retrieve certificates from the store that match the thumbprint, valid or not; the
+            // caller's chain build decides validity, online or offline.
+            var collection = store.Certificates.Find(X509FindType.FindByThumbprint, thumbPrint, false);
             if (collection != null && collection.Count > 0)
             {
                 // Success

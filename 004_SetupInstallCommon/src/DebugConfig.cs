@@ -54,13 +54,16 @@ public record DebugConfig
         try
         {
             var yaml = File.ReadAllText(path);
-            // No naming convention is configured, so YAML keys must match property names exactly;
-            // the lower-case keys shown in the example would not bind and unknown keys make
-            // deserialization fail.
+            // Keys match property names in any case, as in the lower-case example, and keys
+            // this version does not know are skipped.
             var deserializer = new DeserializerBuilder()
+                .WithCaseInsensitivePropertyMatching()
+                .IgnoreUnmatchedProperties()
                 .Build();
 
-            var result = deserializer.Deserialize<DebugConfig>(yaml);
+            // The documented form nests the sections under a "debug" root; a file without it is
+            // read as it is.
+            var result = deserializer.Deserialize<DebugConfigFile>(yaml)?.Debug ?? deserializer.Deserialize<DebugConfig>(yaml);
             // Set after deserialization because the property is YamlIgnored.
             result.DebugConfigFilePath = path;
             logger.Info($"Loaded debug config: {result}");
@@ -71,6 +74,11 @@ public record DebugConfig
             logger.Error($"Failed to load debug config from {path}. Use default values.");
             return new DebugConfig();
         }
+    }
+
+    private record DebugConfigFile
+    {
+        public DebugConfig? Debug { get; set; }
     }
 
     /// <summary>

@@ -805,7 +805,7 @@ public partial class Util
             }
             else
             {
-                return Path.Combine(Environment.ExpandEnvironmentVariables("%ProgramData%"), "DrasaTor");
+                return @"%ProgramData%\DrasaTor";
             }
         }
 

@@ -99,8 +99,7 @@ namespace SetupInstallGUI.Logic
                     }
                     else if (manifestUrl.StartsWith("file", StringComparison.OrdinalIgnoreCase) || manifestUrl.Split('|').Length == 2)
                     {
-                        await UninstallWithLocalClickonce();
-                        return true;
+                        return await UninstallWithLocalClickonce();
                     }
                 }
                 return true;

@@ -93,11 +93,16 @@ namespace SetupInstallGUI.Logic
 
         /// <summary>
         /// The existing file is deleted first because File.Copy without overwrite throws when the
-        /// target exists. Missing directories are created.
+        /// target exists. Missing directories are created. An installer run from the target itself
+        /// is already in place and is left as it is.
         /// </summary>
         private static void CopyFile(string curPath, string toPath)
         {
             s_logger.Info($"Move installer to local directory. src:{curPath} dst:{toPath}");
+            if (string.Equals(Path.GetFullPath(curPath), Path.GetFullPath(toPath), StringComparison.OrdinalIgnoreCase))
+            {
+                return;
+            }
             var toDir = Path.GetDirectoryName(toPath);
             Directory.CreateDirectory(toDir);
             if (File.Exists(toPath))
@@ -133,9 +138,9 @@ namespace SetupInstallGUI.Logic
                     SetupInstallCommon.Util.SetRegistryKey(regUninstall, RegKeyNoModify, RegKeyValueNoModify, RegistryValueKind.DWord, s_logger);
                     SetupInstallCommon.Util.SetRegistryKey(regUninstall, RegKeyPublisher, RegKeyValuePublisher, RegistryValueKind.String, s_logger);
 
-                    // Example: "C:\x\setup.exe /uninstall /silent", plus " /startup" when
-                    // isStartup is set.
-                    var quitUninstallString = $"{GetInstPath(true)} /uninstall /silent";
+                    // Example: "\"C:\x y\setup.exe\" /uninstall /silent", plus " /startup" when
+                    // isStartup is set; the path is quoted so a space does not split it.
+                    var quitUninstallString = $"\"{GetInstPath(true)}\" /uninstall /silent";
                     if (isStartup)
                     {
                         quitUninstallString += " /startup";
@@ -144,7 +149,7 @@ namespace SetupInstallGUI.Logic
                     SetupInstallCommon.Util.SetRegistryKey(regUninstall, RegKeyResume, RegKeyValueResume, RegistryValueKind.DWord, s_logger);
                     // Gets the same /startup flag as the quiet command, so both uninstall paths
                     // run in the same mode.
-                    var uninstallString = GetInstPath(true) + " /uninstall";
+                    var uninstallString = $"\"{GetInstPath(true)}\" /uninstall";
                     if (isStartup)
                     {
                         uninstallString += " /startup";

@@ -39,10 +39,11 @@ namespace SetupInstallGUI.Logic
                 logger.Info("ALl required libraries have been installed. Pre-requirement installation is skipped.");
                 return 0;                
             }
-            // The child writes its log to this temp file, which is read back once it exits.
+            // The child writes its log to this temp file, which is read back once it exits and
+            // then deleted. The path is quoted, since it may hold a space.
             var tempFilePath = Path.GetTempFileName();
             cmd.Add("/log");
-            cmd.Add(tempFilePath);
+            cmd.Add($"\"{tempFilePath}\"");
             try
             {
                 var p =
@@ -72,6 +73,10 @@ namespace SetupInstallGUI.Logic
                 // Any failure shows the user the admin-privilege hint.
                 LogManager.GetLogger("UserDisplayLogger").Error("Failed to install .NET or VSTO Runtime. Administrative privilege is neccessary to install .NET or VSTO Runtime. Please contact your IT team to have DrasaTor installed on your machine if you don't have administrative priviledges.");
                 return 1;
+            }
+            finally
+            {
+                TryDeleteSeveralTimes(tempFilePath, logger);
             }
         }
     }

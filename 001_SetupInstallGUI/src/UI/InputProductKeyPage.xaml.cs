@@ -82,7 +82,8 @@ public partial class InputProductKeyPage : Page
 
     private void OnKeyUp(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter)
+        // Enter acts as OK only while OK is enabled, so it cannot start a second check.
+        if (e.Key == Key.Enter && this.OKButton.IsEnabled)
         {
             e.Handled = true;
             this.InstallButton_Click(sender, e);

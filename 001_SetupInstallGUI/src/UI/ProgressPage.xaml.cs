@@ -259,8 +259,10 @@ namespace SetupInstallGUI.UI
                     return;
                 }
 
-                // Stop the progress bar animation
+                // Stop the progress bar animation, and drop one that already ended and still
+                // holds its value, so the values set below show.
                 progressBarAnimationCts.Cancel();
+                ProgressIndicator.BeginAnimation(ProgressBar.ValueProperty, null);
 
                 // Start post-install steps
                 ProgressIndicator.Value = 95;
@@ -640,6 +642,7 @@ namespace SetupInstallGUI.UI
         }
         private void OnFinish()
         {
+            ProgressIndicator.BeginAnimation(ProgressBar.ValueProperty, null);
             ProgressIndicator.Value = ProgressIndicator.Maximum;
         }
 

@@ -79,24 +79,32 @@ namespace SetupInstallGUI.UI.Component
             // Dispatcher.Invoke.
             Task.Run(async () =>
             {
-                await BackgroundTask?.PerformBackgroundTask(new DialogUIUpdater()
+                try
                 {
-                    UpdateIcon = (PackIconKind icon, Color? color) =>
+                    await BackgroundTask?.PerformBackgroundTask(new DialogUIUpdater()
                     {
-                        this.Dispatcher.Invoke(() =>
+                        UpdateIcon = (PackIconKind icon, Color? color) =>
                         {
-                            MessageIcon!.Kind = icon;
-                            if (color.HasValue) MessageIcon.Foreground = new SolidColorBrush(color.Value);
-                        });
-                    },
-                    UpdateMessage = (string text) =>
-                    {
-                        this.Dispatcher.Invoke(() =>
+                            this.Dispatcher.Invoke(() =>
+                            {
+                                MessageIcon!.Kind = icon;
+                                if (color.HasValue) MessageIcon.Foreground = new SolidColorBrush(color.Value);
+                            });
+                        },
+                        UpdateMessage = (string text) =>
                         {
-                            MessageBlock.Text = text;
-                        });
-                    },
-                })!;
+                            this.Dispatcher.Invoke(() =>
+                            {
+                                MessageBlock.Text = text;
+                            });
+                        },
+                    })!;
+                }
+                catch (Exception ex)
+                {
+                    // A failed task is logged, and the dialog closes as for a finished one.
+                    NLog.LogManager.GetLogger("InstallerDefaultLogger").Error(ex, "The background task of the information dialog failed.");
+                }
                 // This flag is set before the dialog closes itself, so InformationDialog_Closed
                 // does not report a cancel for a finished task.
                 _backgroundTaskFinished = true;
