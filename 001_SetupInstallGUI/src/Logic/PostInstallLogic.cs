@@ -138,7 +138,7 @@ namespace SetupInstallGUI.Logic
                     SetupInstallCommon.Util.SetRegistryKey(regUninstall, RegKeyNoModify, RegKeyValueNoModify, RegistryValueKind.DWord, s_logger);
                     SetupInstallCommon.Util.SetRegistryKey(regUninstall, RegKeyPublisher, RegKeyValuePublisher, RegistryValueKind.String, s_logger);
 
-                    // Example: "\"C:\x y\setup.exe\" /uninstall /silent", plus " /startup" when
+                    // Example: "C:\x y\setup.exe" /uninstall /silent, plus " /startup" when
                     // isStartup is set; the path is quoted so a space does not split it.
                     var quitUninstallString = $"\"{GetInstPath(true)}\" /uninstall /silent";
                     if (isStartup)
