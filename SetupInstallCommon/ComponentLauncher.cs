@@ -63,7 +63,7 @@ namespace SetupInstallCommon
         {
             string versionInstallPath = GetPathToVersion(CurrentVersion);
 
-            if (!Path.Exists(GetPathToVersion(CurrentVersion)))
+            if (!Path.Exists(versionInstallPath))
             {
                 throw new FileNotFoundException(
                     $"The component ( Start dll ${StartDllName} ) version {CurrentVersion} is not installed.");
@@ -77,13 +77,8 @@ namespace SetupInstallCommon
                     $"Could not find dll {StartDllName} for version {CurrentVersion} installation may be corrupted.");
             }
 
-            var launchDllPath = fullDllPath;
-            var launchTypeName = StartTypeName;
-            var launchMethodName = StartMethodName;
-            var contextName = ContextName;
-            var launchConstructorArgs = StartTypeConstructorArgs;
-            return new AssemblyStartConfig(launchDllPath,
-                launchTypeName, launchConstructorArgs, launchMethodName, contextName, LaunchArgs, UseSTAThread);
+            return new AssemblyStartConfig(fullDllPath,
+                StartTypeName, StartTypeConstructorArgs, StartMethodName, ContextName, LaunchArgs, UseSTAThread);
         }
         
         protected virtual object[] StartTypeConstructorArgs { get; } = [];

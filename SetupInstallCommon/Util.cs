@@ -443,8 +443,7 @@ public partial class Util
 
             if (value is Int32)
             {
-                var result = (int)value;
-                return result;
+                return (int)value;
             }
 
             return -1;
@@ -468,13 +467,13 @@ public partial class Util
             return false;
         }
 
-        if (int.TryParse(versionArray[0], out int multiComponent1))
+        if (int.TryParse(versionArray[0], out int major))
         {
-            if (multiComponent1 >= 11)
+            if (major >= 11)
             {
                 return true;
             }
-            else if (multiComponent1 <= 9)
+            else if (major <= 9)
             {
                 return false;
             }
@@ -484,9 +483,9 @@ public partial class Util
             return false;
         }
 
-        if (int.TryParse(versionArray[1], out int multiComponent2))
+        if (int.TryParse(versionArray[1], out int minor))
         {
-            if (multiComponent2 >= 1)
+            if (minor >= 1)
             {
                 return true;
             }
@@ -662,9 +661,9 @@ public partial class Util
             try
             {
                 var osUserName = Environment.UserName;
-                var ntAccount = (NTAccount)new NTAccount(osUserName);
-                var srt = ntAccount.Translate(typeof(SecurityIdentifier));
-                return $"{srt}";
+                var ntAccount = new NTAccount(osUserName);
+                var sid = ntAccount.Translate(typeof(SecurityIdentifier));
+                return $"{sid}";
             }
             catch (Exception ex2)
             {
@@ -674,23 +673,23 @@ public partial class Util
         }
     }
 
-    public static string GetProgramsPath(InstallerLocation instLoc, bool isExpandEnviromentVariable)
+    public static string GetProgramsPath(InstallerLocation instLoc, bool isExpandEnvironmentVariable)
     {
-        return Path.Combine(GetDrasaTorRootPath(instLoc, isExpandEnviromentVariable), "Programs");
+        return Path.Combine(GetDrasaTorRootPath(instLoc, isExpandEnvironmentVariable), "Programs");
     }
 
-    public static string GetAgentFolder(InstallerLocation instLoc, bool isExpandEnviromentVariable)
+    public static string GetAgentFolder(InstallerLocation instLoc, bool isExpandEnvironmentVariable)
     {
-        return Path.Combine(GetProgramsPath(instLoc, isExpandEnviromentVariable), "agent");
+        return Path.Combine(GetProgramsPath(instLoc, isExpandEnvironmentVariable), "agent");
     }
 
-    public static string GetAgentRealFilePath(InstallerLocation installLocation, bool isExpandEnviromentVariable)
+    public static string GetAgentRealFilePath(InstallerLocation installLocation, bool isExpandEnvironmentVariable)
     {
-        var agentFilePath = GetAgentFilePath(installLocation, isExpandEnviromentVariable);
+        var agentFilePath = GetAgentFilePath(installLocation, isExpandEnvironmentVariable);
         bool isUNC = IsUncPath(agentFilePath);
         if(isUNC)
         {
-            return GetAgentFilePath(InstallerLocation.LocalApplicationData, isExpandEnviromentVariable);
+            return GetAgentFilePath(InstallerLocation.LocalApplicationData, isExpandEnvironmentVariable);
         }
         else
         {
@@ -698,9 +697,9 @@ public partial class Util
         }
     }
 
-    public static string GetAgentFilePath(InstallerLocation instLoc, bool isExpandEnviromentVariable)
+    public static string GetAgentFilePath(InstallerLocation instLoc, bool isExpandEnvironmentVariable)
     {
-        return Path.Combine(GetAgentFolder(instLoc, isExpandEnviromentVariable), GetAgentFileName());
+        return Path.Combine(GetAgentFolder(instLoc, isExpandEnvironmentVariable), GetAgentFileName());
     }
 
     /// <summary>
@@ -719,22 +718,22 @@ public partial class Util
     /// package edition, remote sort, wideget limitation info.
     /// </summary>
     /// <param name="installerLocation"></param>
-    /// <param name="isExpandEnviromentVariable"></param>
+    /// <param name="isExpandEnvironmentVariable"></param>
     /// <param name="useFallbackPathIfNotFound"></param>
     /// <returns></returns>
-    public static string GetSubscriptionInfoFilePath(InstallerLocation installerLocation, bool isExpandEnviromentVariable, bool useFallbackPathIfNotFound = true)
+    public static string GetSubscriptionInfoFilePath(InstallerLocation installerLocation, bool isExpandEnvironmentVariable, bool useFallbackPathIfNotFound = true)
     {
-        return BuildFilePathFromDataRootDirectory(installerLocation, isExpandEnviromentVariable, "subscription_info.json", useFallbackPathIfNotFound);
+        return BuildFilePathFromDataRootDirectory(installerLocation, isExpandEnvironmentVariable, "subscription_info.json", useFallbackPathIfNotFound);
     }
 
-    public static string GetProxyConfigFilePath(InstallerLocation instLoc, bool isExpandEnviromentVariable, bool useFallbackPathIfNotFound = true)
+    public static string GetProxyConfigFilePath(InstallerLocation instLoc, bool isExpandEnvironmentVariable, bool useFallbackPathIfNotFound = true)
     {
-        return BuildFilePathFromDataRootDirectory(instLoc, isExpandEnviromentVariable, "ProxyConfig.yaml", useFallbackPathIfNotFound);
+        return BuildFilePathFromDataRootDirectory(instLoc, isExpandEnvironmentVariable, "ProxyConfig.yaml", useFallbackPathIfNotFound);
     }
 
-    public static string GetServiceConfigFilePath(InstallerLocation instLoc, bool isExpandEnviromentVariable, bool useFallbackPathIfNotFound = true)
+    public static string GetServiceConfigFilePath(InstallerLocation instLoc, bool isExpandEnvironmentVariable, bool useFallbackPathIfNotFound = true)
     {
-        return BuildFilePathFromDataRootDirectory(instLoc, isExpandEnviromentVariable, "ServiceConfig.yaml", useFallbackPathIfNotFound);
+        return BuildFilePathFromDataRootDirectory(instLoc, isExpandEnvironmentVariable, "ServiceConfig.yaml", useFallbackPathIfNotFound);
     }
 
     public static void CopyConfigFileToAppDataFromInstallerLocationDataRoot(InstallerLocation sourceInstallerLocation, string configFileName, NLog.ILogger logger, 

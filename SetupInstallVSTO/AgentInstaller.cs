@@ -550,7 +550,6 @@ namespace SetupInstallVSTO
 
         private static void ExecuteProcess(Process proc)
         {
-            using CancellationTokenSource source = new CancellationTokenSource();
             Stopwatch stopwatch = Stopwatch.StartNew();
 
             LogInfo("Command Start: " + proc.StartInfo.FileName + " " + proc.StartInfo.Arguments);

@@ -119,9 +119,9 @@ public class ClickonceInstaller
         }
 
         // Reports only the final exit code, so retries do not each produce a user-facing error.
-        void Logging(int _exitCode)
+        void LogResult(int resultCode)
         {
-            if (_exitCode == VSTOEXITCODE_SECURITY)
+            if (resultCode == VSTOEXITCODE_SECURITY)
             {
                 if (argSilentMode)
                 {
@@ -136,19 +136,19 @@ public class ClickonceInstaller
                     s_display_logger.Error(message);
                 }
             }
-            else if (_exitCode == VSTOEXITCODE_CANNOT_DOWNLOAD)
+            else if (resultCode == VSTOEXITCODE_CANNOT_DOWNLOAD)
             {
                 var message = title + " Instalation has failed due to network issue.  Please contact your IT team. Have you confirmed you have access to dl.drasator.com?";
                 s_logger.Error(message);
                 s_display_logger.Error(message);
             }
-            else if (_exitCode == VSTOEXITCODE_SUCCESS)
+            else if (resultCode == VSTOEXITCODE_SUCCESS)
             {
                 s_logger.Info(title + " Instalation succeeded.");
             }
             else
             {
-                // _exitCode == VSTOEXITCODE_NOTINSTALLED: may suggests failure of clickonce cache deletion.
+                // resultCode == VSTOEXITCODE_NOTINSTALLED: may suggests failure of clickonce cache deletion.
                 var message = title + " Instalation has failed due to unknown error.";
                 s_logger.Error(message);
                 s_display_logger.Error(message);
@@ -156,7 +156,7 @@ public class ClickonceInstaller
         }
 
         int exitCode = RetryInstall();
-        Logging(exitCode); // Log once.
+        LogResult(exitCode); // Log once.
         // Success here means the last attempt returned exactly 0.
         return exitCode == 0;
     }

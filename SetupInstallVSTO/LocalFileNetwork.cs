@@ -10,13 +10,13 @@ namespace SetupInstallVSTO
   {
     public LocalFileNetwork(string agentPath)
     {
-      dl = agentPath;
+      _agentPath = agentPath;
     }
 
 
     private static Logger s_logger => s_logger_cache ?? (s_logger_cache = LogManager.GetLogger("InstallerDefaultLogger"));
     private static Logger s_logger_cache;
-    string dl;
+    private readonly string _agentPath;
 
 
     public Task DownloadFileAsync(Uri url, string destinationPath, uint timeoutMillisec, NLog.ILogger logger, CancellationToken externalCancelableToken)
@@ -26,9 +26,9 @@ namespace SetupInstallVSTO
       {
         // The Info line omits the paths; they appear only at Trace level.
         s_logger.Info("Copy the agent file from agentPath to destinationPath.");
-        s_logger.Trace($"Copy the agent file from {dl} to {destinationPath}.");
+        s_logger.Trace($"Copy the agent file from {_agentPath} to {destinationPath}.");
         // A file already at destinationPath, e.g. from an earlier run, is overwritten.
-        File.Copy(dl, destinationPath, true);
+        File.Copy(_agentPath, destinationPath, true);
         return Task.CompletedTask;
       }
 

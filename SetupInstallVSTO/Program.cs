@@ -304,14 +304,14 @@ namespace SetupInstallVSTO
             CreateProductKeyFile(args);
         }
 
-        private static string GetProductKeyFilePath(bool isExpandEnviromentVariable)
+        private static string GetProductKeyFilePath(bool isExpandEnvironmentVariable)
         {
-            return Util.GetProductKeyFilePath(Utility.GetInstallerLocation(), isExpandEnviromentVariable);
+            return Util.GetProductKeyFilePath(Utility.GetInstallerLocation(), isExpandEnvironmentVariable);
         }
 
-        private static string GetProxyConfigFilePath(bool isExpandEnviromentVariable)
+        private static string GetProxyConfigFilePath(bool isExpandEnvironmentVariable)
         {
-            return Util.GetProxyConfigFilePath(Utility.GetInstallerLocation(), isExpandEnviromentVariable);
+            return Util.GetProxyConfigFilePath(Utility.GetInstallerLocation(), isExpandEnvironmentVariable);
         }
 
         private static void CreateProductKeyFile(string[] args)

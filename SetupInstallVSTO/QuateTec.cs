@@ -599,9 +599,9 @@ namespace SetupInstallVSTO
         {
             // EnHash returns only the first 20 hex characters of the digest, so any Substring
             // taken from its result must stay at or below 20 characters.
-            using var sha512 = SHA256.Create();
+            using var sha256 = SHA256.Create();
             byte[] bytes = Encoding.UTF8.GetBytes(plainText);
-            byte[] hash = sha512.ComputeHash(bytes);
+            byte[] hash = sha256.ComputeHash(bytes);
             // Each byte is formatted as two lowercase hex digits, so 32 bytes give 64 characters
             // before the cut to 20.
             return string.Concat(hash.Select(b => $"{b:x2}")).Substring(0, 20);

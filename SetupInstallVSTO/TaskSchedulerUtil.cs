@@ -81,13 +81,13 @@ namespace SetupInstallVSTO
     public static void OperateFolder(Action<TaskService, TaskFolder> action, bool isCreateFolder)
     {
       using TaskService ts = new();
-      using TaskFolder ef = ts.RootFolder;
+      using TaskFolder rootFolder = ts.RootFolder;
       // The folder lookup throws when the subfolder is absent, so any exception is treated as not
       // found.
       TaskFolder folder;
       try
       {
-        folder = ef.SubFolders[Util.TaskFolderName];
+        folder = rootFolder.SubFolders[Util.TaskFolderName];
       }
       catch
       {
@@ -104,7 +104,7 @@ namespace SetupInstallVSTO
             return;
           }
 
-          folder = ef.CreateFolder(Util.TaskFolderName);
+          folder = rootFolder.CreateFolder(Util.TaskFolderName);
         }
 
         action.Invoke(ts, folder);

@@ -54,14 +54,9 @@ namespace SetupInstallVSTO
       string assemblyFullPath = Path.Combine([startFolder, ..CollectionsMarshal.AsSpan(s_rootFolderToDllLibraryPath), s_startDllName]);
       logger.Trace("Starting agent dll from path: " + assemblyFullPath);
 
-      string startDllFullPath = assemblyFullPath;
-      string startTypeName = s_startTypeName;
-      string startMethodName = s_startMethodName;
-      string contextName = s_contextName;
       // The arguments are wrapped in an array so the whole string array becomes the single
       // argument of the entry method.
-      int ret = await AssemblyLoadUtils.LaunchFromStartConfigAsync(new AssemblyStartConfig(startDllFullPath, startTypeName, [], startMethodName, contextName, [commandLineArgs], false), logger);
-      return ret;
+      return await AssemblyLoadUtils.LaunchFromStartConfigAsync(new AssemblyStartConfig(assemblyFullPath, s_startTypeName, [], s_startMethodName, s_contextName, [commandLineArgs], false), logger);
     }
   }
 }

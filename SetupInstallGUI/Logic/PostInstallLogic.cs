@@ -165,13 +165,13 @@ namespace SetupInstallGUI.Logic
         /// Every path written to the uninstall entry comes from here, so the UNC fallback applies
         /// to all of them alike.
         /// </summary>
-        private static string GetInstPath(bool isExpandEnviromentVariable)
+        private static string GetInstPath(bool isExpandEnvironmentVariable)
         {
-            var path = SetupInstallCommon.Util.GetInstallerPath(SetupInstallVSTO.Utility.GetInstallerLocation(), isExpandEnviromentVariable);
+            var path = SetupInstallCommon.Util.GetInstallerPath(SetupInstallVSTO.Utility.GetInstallerLocation(), isExpandEnvironmentVariable);
             if (SetupInstallCommon.Util.IsUncPath(path))
             {
                 // Windows cannnot uninstall if UninstallString path is network path.
-                return SetupInstallCommon.Util.GetInstallerPath(SetupInstallCommon.Util.InstallerLocation.PerUser, isExpandEnviromentVariable);
+                return SetupInstallCommon.Util.GetInstallerPath(SetupInstallCommon.Util.InstallerLocation.PerUser, isExpandEnvironmentVariable);
             }
             return path;
         }
