@@ -4,7 +4,7 @@ using SetupInstallCommon;
 using static SetupInstallCommon.Logging;
 using static SetupInstallCommon.Util;
 using SetupInstallGUI.UI.Component;
-using SetupInstallGUI.Logcorector;
+using SetupInstallGUI.LogCollection;
 using SetupInstallVSTO;
 using System;
 using System.Security.Principal;
@@ -20,8 +20,8 @@ namespace SetupInstallGUI
 {
     public partial class StartPage : Page, IRefreshablePage
     {
-        private readonly LogCorrector _logCorrector = new LogCorrector();
-        private const string LOGGER_TARGETNAME_LOGCORRECTOR = "LogCorrector";
+        private readonly LogCollector _logCollector = new LogCollector();
+        private const string LOGGER_TARGETNAME_LOGCOLLECTOR = "LogCollector";
         private NLog.Logger _logger;
         private NLog.Logger _displayLogger;
         private const int s_retryCountForCheckingEmailRequired = 3;
@@ -112,23 +112,23 @@ namespace SetupInstallGUI
             var logFile = $"{Util.GetLocalInstallerLogDirectory(Utility.GetInstallerLocation(), true)}/installer_{DateTime.Now:yyyyMMdd}.log";
             Logging.EnableLogfileOutput("InstallerDefaultLogger", logFile);
 
-            // Every event on the default logger is also kept in memory by _logCorrector, which is
+            // Every event on the default logger is also kept in memory by _logCollector, which is
             // passed on to later pages.
-            Logging.EnableCustomCallback("InstallerDefaultLogger", LOGGER_TARGETNAME_LOGCORRECTOR, AddLog);
+            Logging.EnableCustomCallback("InstallerDefaultLogger", LOGGER_TARGETNAME_LOGCOLLECTOR, AddLog);
             Logging.ConfigureAwsLogger();
             _logger = NLog.LogManager.GetLogger("InstallerDefaultLogger");
 
-            Logging.EnableCustomCallback("UserDisplayLogger", LOGGER_TARGETNAME_LOGCORRECTOR, AddDisplayLog);
+            Logging.EnableCustomCallback("UserDisplayLogger", LOGGER_TARGETNAME_LOGCOLLECTOR, AddDisplayLog);
             _displayLogger = NLog.LogManager.GetLogger("UserDisplayLogger");
         }
 
         private void AddLog(CustomTarget target, LogEventInfo logInfo)
         {
-            _logCorrector.Logs.Add(logInfo);
+            _logCollector.Logs.Add(logInfo);
         }
         private void AddDisplayLog(CustomTarget target, LogEventInfo logInfo)
         {
-            _logCorrector.DisplayLogs.Add(logInfo);
+            _logCollector.DisplayLogs.Add(logInfo);
         }
 
         private void LogWindowsVersion()
@@ -272,7 +272,7 @@ namespace SetupInstallGUI
                 var productKey = CommandLineArguments.GetInputParameter("/productkey") ?? "";
                 var email = CommandLineArguments.GetInputParameter("/emailaddress") ?? "";
 
-                var keyInputPage = new UI.InputProductKeyPage(isEmailRequired, IsInputProductKey(), _logCorrector, productKey, email);
+                var keyInputPage = new UI.InputProductKeyPage(isEmailRequired, IsInputProductKey(), _logCollector, productKey, email);
                 NavigationService.Navigate(keyInputPage);
             });
         }
@@ -283,7 +283,7 @@ namespace SetupInstallGUI
 
             await Dispatcher.InvokeAsync(() =>
             {
-                var progressPage = new UI.ProgressPage("", "", _logCorrector, true, false);
+                var progressPage = new UI.ProgressPage("", "", _logCollector, true, false);
                 NavigationService.Navigate(progressPage);
             });
         }

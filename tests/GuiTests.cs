@@ -1,5 +1,5 @@
 using SetupInstallCommon;
-using SetupInstallGUI.Logcorector;
+using SetupInstallGUI.LogCollection;
 using SetupInstallGUI.Logic;
 using Xunit;
 

@@ -10,7 +10,7 @@ using NLog;
 using SetupInstallCommon;
 using static SetupInstallCommon.Logging;
 
-using SetupInstallGUI.Logcorector;
+using SetupInstallGUI.LogCollection;
 
 using SetupInstallVSTO;
 
@@ -20,18 +20,18 @@ public partial class FinishPage : Page
 {
     private readonly bool _isInstall;
     private readonly bool _isSuccess;
-    private readonly LogCorrector _logCorrector = new LogCorrector();
+    private readonly LogCollector _logCollector = new LogCollector();
     private readonly CustomTarget _customTarget;
 
     /// <summary>
     /// A success result takes precedence over isCanceled; the error message is shown only
     /// when neither applies.
     /// </summary>
-    public FinishPage(bool isInstall, bool installationSucceeded, LogCorrector logCorrector, CustomTarget customTarget, string errMsg = null, bool isCanceled = false)
+    public FinishPage(bool isInstall, bool installationSucceeded, LogCollector logCollector, CustomTarget customTarget, string errMsg = null, bool isCanceled = false)
     {
         this._isInstall = isInstall;
         this._isSuccess = installationSucceeded;
-        this._logCorrector = logCorrector;
+        this._logCollector = logCollector;
         this._customTarget = customTarget;
 
         this.InitializeComponent();
@@ -86,7 +86,7 @@ public partial class FinishPage : Page
 
     private void Button_Click_ShowLogs(object sender, RoutedEventArgs e)
     {
-        LogConsoleDialog logConsoleDialog = new LogConsoleDialog(this._isSuccess, this._customTarget, this._logCorrector);
+        LogConsoleDialog logConsoleDialog = new LogConsoleDialog(this._isSuccess, this._customTarget, this._logCollector);
         logConsoleDialog.ShowDialog();
     }
 

@@ -11,7 +11,7 @@ using NLog;
 using SetupInstallCommon;
 using static SetupInstallCommon.Logging;
 
-using SetupInstallGUI.Logcorector;
+using SetupInstallGUI.LogCollection;
 using SetupInstallGUI.Logic;
 using SetupInstallGUI.UI.Component;
 
@@ -38,7 +38,7 @@ public partial class InputProductKeyPage : Page
     public static Regex EmailRegexFully => s_emailRegexCache = new Regex(EmailRegexStringFully, RegexOptions.Compiled | RegexOptions.ExplicitCapture, DefaultTimeout);
 
     private readonly Logger _logger = LogManager.GetLogger("InstallerDefaultLogger");
-    private readonly LogCorrector _logCorrector;
+    private readonly LogCollector _logCollector;
     private readonly bool _isShowEmailAddressForm;
     private readonly bool _isProductKeyRequired;
 
@@ -48,13 +48,13 @@ public partial class InputProductKeyPage : Page
     public InputProductKeyPage(
         bool isShowEmailAddressForm,
         bool isProductKeyRequired,
-        LogCorrector logCorrector,
+        LogCollector logCollector,
         string defaultProductKey,
         string defaultEmail)
     {
         this._isShowEmailAddressForm = isShowEmailAddressForm;
         this._isProductKeyRequired = isProductKeyRequired;
-        this._logCorrector = logCorrector;
+        this._logCollector = logCollector;
         this.InitializeComponent();
 
         if (!isShowEmailAddressForm)
@@ -134,7 +134,7 @@ public partial class InputProductKeyPage : Page
 
             if (result == ProductKeyErrorCode.NoError)
             {
-                ProgressPage page = new ProgressPage(productKey, emailAddress, this._logCorrector, true, true);
+                ProgressPage page = new ProgressPage(productKey, emailAddress, this._logCollector, true, true);
                 this.NavigationService.Navigate(page);
             }
             else if (result != ProductKeyErrorCode.MessageAlreadyShown)

@@ -5,7 +5,7 @@ using System.Windows.Media;
 
 using static SetupInstallCommon.Logging;
 
-using SetupInstallGUI.Logcorector;
+using SetupInstallGUI.LogCollection;
 
 namespace SetupInstallGUI.UI;
 
@@ -14,21 +14,21 @@ public partial class LogConsoleDialog : Window
     /// <summary>
     /// The constructor always replaces this instance with the one passed in.
     /// </summary>
-    private readonly LogCorrector _logCorrector = new LogCorrector();
+    private readonly LogCollector _logCollector = new LogCollector();
     private readonly CustomTarget _customTarget;
 
     /// <summary>
     /// Renders every collected log event through the target's layout so the text matches the log
     /// file format.
     /// </summary>
-    public LogConsoleDialog(bool isSuccess, CustomTarget customTarget, LogCorrector logCorrector)
+    public LogConsoleDialog(bool isSuccess, CustomTarget customTarget, LogCollector logCollector)
     {
         this._customTarget = customTarget;
-        this._logCorrector = logCorrector;
+        this._logCollector = logCollector;
 
         this.InitializeComponent();
 
-        var logMessages = this._logCorrector.Logs.Select(log => this._customTarget.Layout.Render(log));
+        var logMessages = this._logCollector.Logs.Select(log => this._customTarget.Layout.Render(log));
         // Joined with a bare "\n", so an empty collection gives an empty text box.
         this.LogConsoleTextBox.Text = string.Join("\n", logMessages);
         if (isSuccess)

@@ -15,7 +15,7 @@ using SetupChecker.logic;
 using SetupInstallCommon;
 using static SetupInstallCommon.Logging;
 using static SetupInstallCommon.Util;
-using SetupInstallGUI.Logcorector;
+using SetupInstallGUI.LogCollection;
 using SetupInstallGUI.Logic;
 using SetupInstallGUI.UI.Component;
 using SetupInstallVSTO;
@@ -32,7 +32,7 @@ namespace SetupInstallGUI.UI
         readonly bool _isProductKeyAlreadyChecked;
         private readonly bool _isInstall = true;
         private Logger _logger;
-        private readonly LogCorrector _logCorrector = new LogCorrector();
+        private readonly LogCollector _logCollector = new LogCollector();
         private InstallationCanceler _installationCanceler;
 
         public Action RequestToDisableCancelButton { get; internal set; }
@@ -40,7 +40,7 @@ namespace SetupInstallGUI.UI
         public ProgressPage(
             string productKey,
             string emailAddress,
-            LogCorrector logCorrector,
+            LogCollector logCollector,
             bool isInstall = true,
             bool isProductKeyAlreadyChecked = false)
         {
@@ -48,7 +48,7 @@ namespace SetupInstallGUI.UI
             _emailAddress = emailAddress;
             _isInstall = isInstall;
             _isProductKeyAlreadyChecked = isProductKeyAlreadyChecked;
-            _logCorrector = logCorrector;
+            _logCollector = logCollector;
 
             SetupLogger();
             InitializeComponent();
@@ -59,7 +59,7 @@ namespace SetupInstallGUI.UI
             ExitStatusLogger.StartMeasuringTotalInstallationTime();
 
             // Display only errors that occurred in Preprocessing
-            if (_logCorrector.Logs.Any(log => log.IsError()))
+            if (_logCollector.Logs.Any(log => log.IsError()))
             {
                 OnFinish();
                 await OnErrorAsync();
@@ -90,7 +90,7 @@ namespace SetupInstallGUI.UI
             _logger = LogManager.GetLogger("InstallerDefaultLogger");
 
             // Output all logs so far to textbox
-            var preLogMessages = _logCorrector.Logs.Select(log => _customTarget.Layout.Render(log));
+            var preLogMessages = _logCollector.Logs.Select(log => _customTarget.Layout.Render(log));
             // Log entries collected before this page existed are replayed once, so the console
             // also shows earlier output.
             AddLogToConsoleBox(string.Join("\n", preLogMessages));
@@ -658,7 +658,7 @@ namespace SetupInstallGUI.UI
             NavigationService.Navigate(new FinishPage(
                 _isInstall,
                 installationSucceeded: true,
-                _logCorrector,
+                _logCollector,
                 _customTarget));
         }
 
@@ -700,13 +700,13 @@ namespace SetupInstallGUI.UI
             }
 
             // Show dialog with error logs that occurred in Postprocessing
-            var errorMessageLogs = _logCorrector.DisplayLogs.Where(log => log.IsError())
+            var errorMessageLogs = _logCollector.DisplayLogs.Where(log => log.IsError())
                 .Select(log => log.Message);
 
             // If this list is empty, output all error logs
             if (errorMessageLogs.Count() == 0)
             {
-                errorMessageLogs = _logCorrector.Logs.Where(log => log.IsError())
+                errorMessageLogs = _logCollector.Logs.Where(log => log.IsError())
                     .Select(log =>
                     {
                         var msg = string.IsNullOrEmpty(log.Message) || log.Message == "{0}" ? "" : log.Message;
@@ -725,7 +725,7 @@ namespace SetupInstallGUI.UI
             NavigationService.Navigate(new FinishPage(
                 _isInstall,
                 installationSucceeded: false,
-                _logCorrector,
+                _logCollector,
                 _customTarget,
                 errorMessage));
         }
@@ -745,7 +745,7 @@ namespace SetupInstallGUI.UI
             NavigationService.Navigate(new FinishPage(
                 _isInstall,
                 false,
-                _logCorrector,
+                _logCollector,
                 _customTarget,
                 isCanceled: true));
         }

@@ -1,5 +1,5 @@
 using NLog;
-using SetupInstallGUI.Logcorector;
+using SetupInstallGUI.LogCollection;
 using SetupInstallVSTO;
 using System;
 using System.Windows;
@@ -12,8 +12,8 @@ namespace SetupInstallGUI.UI
 {
     public partial class UninstallStartpage : Page, IRefreshablePage
     {
-        private const string LOGGER_TARGETNAME_LOGCORRECTOR = "LogCorrector";
-        private readonly LogCorrector _logCorrector = new LogCorrector();
+        private const string LOGGER_TARGETNAME_LOGCOLLECTOR = "LogCollector";
+        private readonly LogCollector _logCollector = new LogCollector();
 
         public UninstallStartpage()
         {
@@ -48,12 +48,12 @@ namespace SetupInstallGUI.UI
 
         private void AddLog(Logging.CustomTarget target,NLog.LogEventInfo logInfo)
         {
-            _logCorrector.Logs.Add(logInfo);
+            _logCollector.Logs.Add(logInfo);
         }
 
         private void AddDisplayLog(Logging.CustomTarget target, NLog.LogEventInfo logInfo)
         {
-            _logCorrector.DisplayLogs.Add(logInfo);
+            _logCollector.DisplayLogs.Add(logInfo);
         }
 
 
@@ -67,18 +67,18 @@ namespace SetupInstallGUI.UI
             // installer_20240131_142305.log, so each run writes its own file.
             var logFilePath = $@"{Util.GetLocalInstallerLogDirectory(Utility.GetInstallerLocation(), true)}/installer_{DateTime.Now:yyyyMMdd_HHmmss}.log";
             Logging.EnableLogfileOutput("InstallerDefaultLogger", logFilePath);
-            Logging.EnableCustomCallback("InstallerDefaultLogger", LOGGER_TARGETNAME_LOGCORRECTOR, AddLog);
+            Logging.EnableCustomCallback("InstallerDefaultLogger", LOGGER_TARGETNAME_LOGCOLLECTOR, AddLog);
             var logger = LogManager.GetLogger("InstallerDefaultLogger");
 
             // Messages on the display logger go to DisplayLogs, while the default logger feeds
-            // Logs; the progress page gets both through the shared corrector.
-            Logging.EnableCustomCallback("UserDisplayLogger", LOGGER_TARGETNAME_LOGCORRECTOR, AddDisplayLog);
+            // Logs; the progress page gets both through the shared collector.
+            Logging.EnableCustomCallback("UserDisplayLogger", LOGGER_TARGETNAME_LOGCOLLECTOR, AddDisplayLog);
             LogManager.GetLogger("UserDisplayLogger");
 
             logger.Info("Uninstall CommandLineArguments: " + Util.FormatCommandLineArgumentsSafe(CommandLineArguments.Arguments));
 
             // Move to uninstallation page
-            var ProgressPage = new ProgressPage("","", _logCorrector,false, false);
+            var ProgressPage = new ProgressPage("","", _logCollector,false, false);
             NavigationService.Navigate(ProgressPage);
         }
 

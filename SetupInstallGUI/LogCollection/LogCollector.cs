@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using NLog;
 
-namespace SetupInstallGUI.Logcorector
+namespace SetupInstallGUI.LogCollection
 {
-    public class LogCorrector
+    public class LogCollector
     {
         /// <summary>
         /// Both lists start empty, so callers can add without null checks.

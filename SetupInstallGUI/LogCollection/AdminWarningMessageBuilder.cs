@@ -1,4 +1,4 @@
-namespace SetupInstallGUI.Logcorector
+namespace SetupInstallGUI.LogCollection
 {
     public class AdminWarningMessageBuilder
     {
