@@ -6,16 +6,6 @@ using MaterialDesignThemes.Wpf;
 
 namespace SetupInstallGUI.UI.Component
 {
-    /// <summary>
-    /// These callbacks let a background task change the dialog's text and icon; both marshal onto
-    /// the UI thread.
-    /// </summary>
-    public class DialogUIUpdater
-    {
-        public Action<string>? UpdateMessage { get; init; }
-        public Action<PackIconKind, Color?>? UpdateIcon { get; init; }
-    }
-
     public partial class InformationDialog : Window
     {
         public IBackgroundTaskOfInformationDialog? BackgroundTask { get; internal set; } = null;
@@ -42,7 +32,7 @@ namespace SetupInstallGUI.UI.Component
 
             CancelButton.Content = buttonLabel ?? ZalriTro.Localization.StartPage_Cancel;
 
-            this.Loaded += CheckingInfoDialog_Loaded;
+            this.Loaded += InformationDialog_Loaded;
 
             if (owner != null)
             {
@@ -68,7 +58,7 @@ namespace SetupInstallGUI.UI.Component
         /// The task starts only after the window is shown, so its first updates have a visible
         /// dialog to change.
         /// </summary>
-        private void CheckingInfoDialog_Loaded(object sender, RoutedEventArgs e)
+        private void InformationDialog_Loaded(object sender, RoutedEventArgs e)
         {
             if (BackgroundTask == null)
             {
