@@ -180,16 +180,16 @@ public partial class MainWindow : Window
         // 最大化ボタンの表示
         if (WindowState == WindowState.Maximized)
         {
-            MaximizeButtton.Visibility = Visibility.Collapsed;
-            RevertMaximizeButtton.Visibility = Visibility.Visible;
+            MaximizeButton.Visibility = Visibility.Collapsed;
+            RevertMaximizeButton.Visibility = Visibility.Visible;
             // A maximized borderless WindowChrome window extends past the screen edge; the 9px
             // margin keeps the content visible.
             RootGrid.Margin = new Thickness(9);
         }
         else
         {
-            MaximizeButtton.Visibility = Visibility.Visible;
-            RevertMaximizeButtton.Visibility = Visibility.Collapsed;
+            MaximizeButton.Visibility = Visibility.Visible;
+            RevertMaximizeButton.Visibility = Visibility.Collapsed;
             RootGrid.Margin = new Thickness(0);
         }
     }

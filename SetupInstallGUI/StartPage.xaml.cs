@@ -176,7 +176,7 @@ namespace SetupInstallGUI
                 {
                     // Runs on a pool thread so the UI thread stays free to pump the modal progress
                     // dialog that RunWithProgressDialog opens through the Dispatcher.
-                    isEmailRequired = await IsEmailRequriedWithDialog();
+                    isEmailRequired = await IsEmailRequiredWithDialog();
                 }
                 catch (Util.WrappedTimeoutException ex)
                 {
@@ -288,13 +288,13 @@ namespace SetupInstallGUI
             });
         }
 
-        private Task<bool> IsEmailRequriedWithDialog()
+        private Task<bool> IsEmailRequiredWithDialog()
         {
             // A local installer never asks the web service and always reports that no e-mail is
             // needed.
             if (FixedConfig.IsLocalInstaller())
                 return Task.FromResult(false);
-            return RunWithProgressDialog(string.Format(ZalriTro.Localization.Warnings_CheckingEmailRequiredMessage, 30), IsEmailRequried);
+            return RunWithProgressDialog(string.Format(ZalriTro.Localization.Warnings_CheckingEmailRequiredMessage, 30), IsEmailRequired);
         }
 
         private class CheckingWordRunningTask : IBackgroundTaskOfInformationDialog
@@ -388,7 +388,7 @@ namespace SetupInstallGUI
             return task.Result;
         }
 
-        private async Task<bool> IsEmailRequried(Action<string> updateMessage)
+        private async Task<bool> IsEmailRequired(Action<string> updateMessage)
         {
             _logger.Info($"Start executing email check with WEB API.");
             updateMessage?.Invoke(string.Format(ZalriTro.Localization.Warnings_CheckingEmailRequiredMessage, 30));
@@ -469,10 +469,10 @@ namespace SetupInstallGUI
                 Dispatcher, ZalriTro.Localization.AdminWarning_ContinueWithAdmin, ZalriTro.Localization.AdminWarning_QuitInstall, Application.Current.MainWindow);
             _logger.Warn(dialogMsg);
             _displayLogger.Warn(dialogMsg);
-            var flag = result == WarningDialogResult.OK;
-            _logger.Info("Installing on admin: " + (flag ? "Continue button clicked." : "Quit button clicked."));
+            var continueWithAdmin = result == WarningDialogResult.OK;
+            _logger.Info("Installing on admin: " + (continueWithAdmin ? "Continue button clicked." : "Quit button clicked."));
 
-            return flag;
+            return continueWithAdmin;
         }
 
         private bool ApplyProxySettingFromUI()

@@ -64,10 +64,10 @@ namespace SetupInstallGUI.Logic
             {
                 // The hive follows the installer location, so removal looks where that location
                 // registers.
-                using (var hklm = RegistryKey.OpenBaseKey(GetRegistryHive(GetInstallerLocation()), RegistryView.Default))
+                using (var hive = RegistryKey.OpenBaseKey(GetRegistryHive(GetInstallerLocation()), RegistryView.Default))
                 {
                     // Agent BackwardCompatibility
-                    using (var regAgent = OpenSubKeyOrNull(hklm, s_agentRegKeyName))
+                    using (var regAgent = OpenSubKeyOrNull(hive, s_agentRegKeyName))
                     {
                         // An agent install takes priority: once it is removed, the ClickOnce
                         // checks are not run.
@@ -91,9 +91,9 @@ namespace SetupInstallGUI.Logic
                     {
                         var alphaUrl = QuateTec.GetAlphaDownloadUrl();
                         var helperUrl = QuateTec.GetHelperDownloadUrl();
-                        var fileName = Path.GetFileNameWithoutExtension(alphaUrl);
-                        var fileName2 = Path.GetFileNameWithoutExtension(helperUrl);
-                        QuateTec.UninstallWithClickonce(fileName, fileName2);
+                        var mainFilename = Path.GetFileNameWithoutExtension(alphaUrl);
+                        var helperFilename = Path.GetFileNameWithoutExtension(helperUrl);
+                        QuateTec.UninstallWithClickonce(mainFilename, helperFilename);
                         PostInstallLogic.ExecutePostUninstall();
                         return true;
                     }
@@ -117,12 +117,12 @@ namespace SetupInstallGUI.Logic
         /// "C:\Apps\DrasaTor".
         /// </summary>
         private static string FindDrasaTorRootDir(string path) {
-            var splited = path.Split(Path.DirectorySeparatorChar).ToList();
-            var index = splited.FindLastIndex(s => string.Equals(s, "DrasaTor", StringComparison.OrdinalIgnoreCase));
+            var segments = path.Split(Path.DirectorySeparatorChar).ToList();
+            var index = segments.FindLastIndex(s => string.Equals(s, "DrasaTor", StringComparison.OrdinalIgnoreCase));
             if (index == -1) {
                 return null;
             }
-            var dirs = splited.Where((_, i) => i <= index);
+            var dirs = segments.Where((_, i) => i <= index);
             return string.Join(Path.DirectorySeparatorChar.ToString(), dirs);
         }
 

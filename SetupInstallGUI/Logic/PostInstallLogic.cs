@@ -116,9 +116,9 @@ namespace SetupInstallGUI.Logic
         public static void AddInstallerToApplicationAndFeature(RegistryView registryView, bool isStartup)
         {
             s_logger.Info($"Add DrasaTor to Application and Feature.");
-            using (var hklm = RegistryKey.OpenBaseKey(SetupInstallCommon.Util.GetRegistryHive(GetInstallerLocation()), registryView))
+            using (var hive = RegistryKey.OpenBaseKey(SetupInstallCommon.Util.GetRegistryHive(GetInstallerLocation()), registryView))
             {
-                using (var regUninstall = hklm.CreateSubKey(RegSubkeyUninstall))
+                using (var regUninstall = hive.CreateSubKey(RegSubkeyUninstall))
                 {
                     SetupInstallCommon.Util.SetRegistryKey(regUninstall, RegKeyBundleAddonCode, new string[0], RegistryValueKind.MultiString, s_logger);
                     SetupInstallCommon.Util.SetRegistryKey(regUninstall, RegKeyBundleCachePath, GetInstPath(true), RegistryValueKind.String, s_logger);
@@ -140,12 +140,12 @@ namespace SetupInstallGUI.Logic
 
                     // Example: "C:\x y\setup.exe" /uninstall /silent, plus " /startup" when
                     // isStartup is set; the path is quoted so a space does not split it.
-                    var quitUninstallString = $"\"{GetInstPath(true)}\" /uninstall /silent";
+                    var quietUninstallString = $"\"{GetInstPath(true)}\" /uninstall /silent";
                     if (isStartup)
                     {
-                        quitUninstallString += " /startup";
+                        quietUninstallString += " /startup";
                     }
-                    SetupInstallCommon.Util.SetRegistryKey(regUninstall, RegKeyQuietUninstallString, quitUninstallString, RegistryValueKind.String, s_logger);
+                    SetupInstallCommon.Util.SetRegistryKey(regUninstall, RegKeyQuietUninstallString, quietUninstallString, RegistryValueKind.String, s_logger);
                     SetupInstallCommon.Util.SetRegistryKey(regUninstall, RegKeyResume, RegKeyValueResume, RegistryValueKind.DWord, s_logger);
                     // Gets the same /startup flag as the quiet command, so both uninstall paths
                     // run in the same mode.
@@ -199,11 +199,11 @@ namespace SetupInstallGUI.Logic
 
         private static void ExecutePostUninstall(string subkeyStr, RegistryView registryView)
         {
-            using (var hklm = RegistryKey.OpenBaseKey(SetupInstallCommon.Util.GetRegistryHive(SetupInstallVSTO.Utility.GetInstallerLocation()), registryView))
+            using (var hive = RegistryKey.OpenBaseKey(SetupInstallCommon.Util.GetRegistryHive(SetupInstallVSTO.Utility.GetInstallerLocation()), registryView))
             {
                 // The key is opened only to test that it exists and is closed before it is
                 // deleted, since DeleteSubKey throws on a missing key.
-                using (var subkey = hklm.OpenSubKey(subkeyStr))
+                using (var subkey = hive.OpenSubKey(subkeyStr))
                 {
                     // When local config file is not downloaded, this method fails(because the key subkeyStr doesn't exist in the registry).
                     if (subkey == null) // Support update installer.
@@ -213,7 +213,7 @@ namespace SetupInstallGUI.Logic
                 }
                 // DeleteSubKey refuses keys that have child keys; the entry written here holds
                 // values only.
-                hklm.DeleteSubKey(subkeyStr);
+                hive.DeleteSubKey(subkeyStr);
                 s_logger.Info("Delete registry. subkey:" + subkeyStr);
             }
         }
@@ -230,9 +230,9 @@ namespace SetupInstallGUI.Logic
         {
             try
             {
-                using (var hklm = RegistryKey.OpenBaseKey(SetupInstallCommon.Util.GetRegistryHive(SetupInstallVSTO.Utility.GetInstallerLocation()), registryView))
+                using (var hive = RegistryKey.OpenBaseKey(SetupInstallCommon.Util.GetRegistryHive(SetupInstallVSTO.Utility.GetInstallerLocation()), registryView))
                 {
-                    using (var subkey = hklm?.OpenSubKey(subkeyStr))
+                    using (var subkey = hive?.OpenSubKey(subkeyStr))
                     {
                         return subkey != null;
                     }

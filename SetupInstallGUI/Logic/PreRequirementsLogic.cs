@@ -14,10 +14,10 @@ namespace SetupInstallGUI.Logic
         /// bundled prerequisite installer's exit code, or 1 if running it or reading its log
         /// throws.
         /// </summary>
-        public static int Execute(bool skipDependenyChecking)
+        public static int Execute(bool skipDependencyChecking)
         {
             var logger = LogManager.GetLogger("InstallerDefaultLogger");
-            if (skipDependenyChecking)
+            if (skipDependencyChecking)
             {
                 logger.Info("Dependency check for .NET framework and VSTO runtime is skipped.");
                 return 0;
@@ -58,7 +58,7 @@ namespace SetupInstallGUI.Logic
                     logger.Info(line);
                 }
                 // Must match the normal console layout so later messages look as before.
-                SetupInstallCommon.Logging.SwitchCustomCallbackLayout("InstallerDefaultLogger", "UIConsole", "${longdate} [${uppercase:${level}}] ${message}${exception:format=tostring}");
+                SetupInstallCommon.Logging.SwitchCustomCallbackLayout("InstallerDefaultLogger", "UIConsole", SetupInstallCommon.Logging.DefaultLayout);
 
                 if (p.ExitCode == 0)
                 {

@@ -76,7 +76,7 @@ namespace SetupInstallGUI.UI
                 return;
             TimeSpan animationTime = TimeSpan.FromMilliseconds(300);
             var easeInOut = new QuadraticEase { EasingMode = EasingMode.EaseInOut };
-            var sizeDimension = new ThicknessAnimation(new Thickness(0, 0, 0, 0), animationTime)
+            var circleMarginAnimation = new ThicknessAnimation(new Thickness(0, 0, 0, 0), animationTime)
             {
                 EasingFunction = easeInOut
             };
@@ -118,7 +118,7 @@ namespace SetupInstallGUI.UI
                 PopupText.BeginAnimation(MarginProperty, marginAnimation);
             };
             SecondCircle.BeginAnimation(OpacityProperty, circleAnimation);
-            SecondCircle.BeginAnimation(MarginProperty, sizeDimension);
+            SecondCircle.BeginAnimation(MarginProperty, circleMarginAnimation);
         }
 
         private async Task AnimateNextLabel()

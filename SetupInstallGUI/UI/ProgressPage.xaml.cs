@@ -397,8 +397,8 @@ namespace SetupInstallGUI.UI
         /// and to record the timing of the installation steps.
         /// </summary>
         private async Task StartAgentLogStreamingForProgressBarAsync(
-            CancellationToken agentLogCts,
-            CancellationToken progressBarCts)
+            CancellationToken agentLogToken,
+            CancellationToken progressBarToken)
         {
             try
             {
@@ -407,13 +407,13 @@ namespace SetupInstallGUI.UI
                 string targetLogFile = null;
 
                 // Wait for agent log directory and file to appear
-                while (!agentLogCts.IsCancellationRequested && targetLogFile == null)
+                while (!agentLogToken.IsCancellationRequested && targetLogFile == null)
                 {
                     try
                     {
                         // Waits before the first directory check, so finding the file takes at
                         // least one second.
-                        await Task.Delay(1000, agentLogCts);
+                        await Task.Delay(1000, agentLogToken);
                     }
                     catch (OperationCanceledException)
                     {
@@ -444,10 +444,9 @@ namespace SetupInstallGUI.UI
 
                 int downloadLines = 0;
                 int totalFiles = 0;
-                // The loop ends only through agentLogCts, which Install cancels in its finally
-                // block. Stage timings that were started but never stopped stay as
-                // ExitStatusLogger leaves them.
-                while (!agentLogCts.IsCancellationRequested)
+                // The loop ends only when Install cancels agentLogToken in its finally block. Stage
+                // timings that were started but never stopped stay as ExitStatusLogger leaves them.
+                while (!agentLogToken.IsCancellationRequested)
                 {
                     // At end of file this returns null rather than waiting. The loop then sleeps
                     // 300 ms and polls again, so lines appended later are still read.
@@ -461,14 +460,14 @@ namespace SetupInstallGUI.UI
                             // the UI thread. The loop may continue on a pool thread after its
                             // awaits.
                             Dispatcher.BeginInvoke((Func<Task>)(() =>
-                                StartProgressBarAnimationAsync(40, 60, TimeSpan.FromSeconds(0), TimeSpan.FromSeconds(1), progressBarCts)));
+                                StartProgressBarAnimationAsync(40, 60, TimeSpan.FromSeconds(0), TimeSpan.FromSeconds(1), progressBarToken)));
                         }
 
                         // Detect updater success
                         if (line.Contains("DrasaTorUpdater update successful"))
                         {
                             Dispatcher.BeginInvoke((Func<Task>)(() =>
-                                StartProgressBarAnimationAsync(60, 70, TimeSpan.FromSeconds(0), TimeSpan.FromSeconds(1), progressBarCts)));
+                                StartProgressBarAnimationAsync(60, 70, TimeSpan.FromSeconds(0), TimeSpan.FromSeconds(1), progressBarToken)));
                         }
 
                         // Detect "Start to download N binary files" → capture total
@@ -523,7 +522,7 @@ namespace SetupInstallGUI.UI
 
                             Dispatcher.BeginInvoke((Func<Task>)(() =>
                                 StartProgressBarAnimationAsync(progressValue, target,
-                                    TimeSpan.FromSeconds(0), TimeSpan.FromSeconds(2), progressBarCts)));
+                                    TimeSpan.FromSeconds(0), TimeSpan.FromSeconds(2), progressBarToken)));
                             continue;
                         }
 
@@ -562,7 +561,7 @@ namespace SetupInstallGUI.UI
 
                     try
                     {
-                        await Task.Delay(300, agentLogCts);
+                        await Task.Delay(300, agentLogToken);
                     }
                     catch (OperationCanceledException)
                     {
@@ -572,7 +571,7 @@ namespace SetupInstallGUI.UI
             }
             catch (OperationCanceledException)
             {
-                // Expected when agentLogCts is cancelled
+                // Expected when agentLogToken is cancelled
             }
             catch (Exception ex)
             {
@@ -583,8 +582,8 @@ namespace SetupInstallGUI.UI
         private async Task StartProgressBarAnimationAsync(
             double startValue,
             double targetValue,
-            TimeSpan startDelaySeconds,
-            TimeSpan durationSeconds,
+            TimeSpan startDelay,
+            TimeSpan duration,
             CancellationToken cancellationToken)
         {
             try
@@ -592,17 +591,17 @@ namespace SetupInstallGUI.UI
                 // A cancellation during the start delay also ends up in the handler below, which
                 // clears any animation currently on the bar, including one started by an earlier
                 // call.
-                await Task.Delay(startDelaySeconds, cancellationToken);
+                await Task.Delay(startDelay, cancellationToken);
 
                 var animation = new DoubleAnimation
                 {
                     From = startValue,
                     To = targetValue,
-                    Duration = new Duration(durationSeconds),
+                    Duration = new Duration(duration),
                     EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
                 };
                 ProgressIndicator.BeginAnimation(ProgressBar.ValueProperty, animation);
-                await Task.Delay(durationSeconds, cancellationToken);
+                await Task.Delay(duration, cancellationToken);
             }
             catch (OperationCanceledException)
             {

@@ -78,8 +78,8 @@ namespace SetupInstallGUI.UI
             logger.Info("Uninstall CommandLineArguments: " + Util.FormatCommandLineArgumentsSafe(CommandLineArguments.Arguments));
 
             // Move to uninstallation page
-            var ProgressPage = new ProgressPage("","", _logCollector,false, false);
-            NavigationService.Navigate(ProgressPage);
+            var progressPage = new ProgressPage("","", _logCollector,false, false);
+            NavigationService.Navigate(progressPage);
         }
 
         private void CancelButton_Click(object sender, RoutedEventArgs e)
