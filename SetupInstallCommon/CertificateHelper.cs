@@ -4,18 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using NLog;
+using System.Security.Cryptography.X509Certificates;
 using SetupInstallCommon.Properties;
-using X509ChainElement = System.Security.Cryptography.X509Certificates.X509ChainElement;
-using X509ChainElementCollection = System.Security.Cryptography.X509Certificates.X509ChainElementCollection;
-using X509Certificate2 = System.Security.Cryptography.X509Certificates.X509Certificate2;
-using X509Chain = System.Security.Cryptography.X509Certificates.X509Chain;
-using X509Store = System.Security.Cryptography.X509Certificates.X509Store;
-using StoreName = System.Security.Cryptography.X509Certificates.StoreName;
-using OpenFlags = System.Security.Cryptography.X509Certificates.OpenFlags;
-using X509FindType = System.Security.Cryptography.X509Certificates.X509FindType;
-using X509Certificate2Collection = System.Security.Cryptography.X509Certificates.X509Certificate2Collection;
-using X509RevocationMode = System.Security.Cryptography.X509Certificates.X509RevocationMode;
-using StoreLocation = System.Security.Cryptography.X509Certificates.StoreLocation;
 
 namespace SetupInstallCommon;
 

@@ -290,8 +290,6 @@ public partial class Util
         }
     }
 
-    const FileShare s_FILE_SHARE_NONE = FileShare.None;
-
     public static bool IsAnyFileInUse(string dirPath)
     {
         if (!Directory.Exists(dirPath))
@@ -301,7 +299,7 @@ public partial class Util
         {
             try
             {
-                using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, s_FILE_SHARE_NONE))
+                using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.None))
                 {
                    // ファイルは排他取得できていて使用されていないと判断
                 }
@@ -398,11 +396,7 @@ public partial class Util
     {
         try
         {
-            var value = regKey.GetValue(key) as string;
-            if (value != null)
-                return value;
-
-            return null;
+            return regKey.GetValue(key) as string;
         }
         catch (Exception)
         {
@@ -415,11 +409,7 @@ public partial class Util
         try
         {
             using var regkey = rootKey.OpenSubKey(subkey);
-            var value = regkey.GetValue(key) as string;
-            if (value != null)
-                return value;
-
-            return null;
+            return regkey.GetValue(key) as string;
         }
         catch (Exception)
         {
