@@ -50,7 +50,7 @@ public static class CertificateHelper
             // Add Drasator GlobalSign leaf certificate and GlobalSign chain certificates
             var addGlobalSignRootR45Succeed = AddCertificate(GlobalSignCodeSigningRootR45Thumbprint, Resources.GlobalSignCodeSigningRootR45, StoreName.CertificateAuthority, StoreNameCA, installerLocation, executesValidation);
             var addGlobalSignCASucceed = AddCertificate(GlobalSignR45CodeSigningCA2020Thumbprint, Resources.GlobalSignR45CodeSigningCA2020, StoreName.CertificateAuthority, StoreNameCA, installerLocation, executesValidation);
-            var addGlobalSignDrasatorCertificateSucceed = AddCertificate(DrasaTorGlobalSignThumbprint2026, Resources.GloablSignDrasaTorCert2026, StoreName.TrustedPublisher, StoreNameTrustedPublisher, installerLocation, executesValidation);
+            var addGlobalSignDrasatorCertificateSucceed = AddCertificate(DrasaTorGlobalSignThumbprint2026, Resources.GlobalSignDrasaTorCert2026, StoreName.TrustedPublisher, StoreNameTrustedPublisher, installerLocation, executesValidation);
             var globalSignAddSucceeded = addGlobalSignRootR45Succeed && addGlobalSignCASucceed && addGlobalSignDrasatorCertificateSucceed;
 
             // Stays true when validation is skipped, so only add failures that throw can change

@@ -59,9 +59,9 @@ namespace SetupInstallCommon.Properties {
         /// <summary>
         ///   Looks up a localized resource of type System.Byte[].
         /// </summary>
-        internal static byte[] GloablSignDrasaTorCert2026 {
+        internal static byte[] GlobalSignDrasaTorCert2026 {
             get {
-                object obj = ResourceManager.GetObject("GloablSignDrasaTorCert2026", resourceCulture);
+                object obj = ResourceManager.GetObject("GlobalSignDrasaTorCert2026", resourceCulture);
                 return ((byte[])(obj));
             }
         }
