@@ -45,7 +45,7 @@ public partial class Util
     public const string ArgProxyPassword = "/proxy-password";
     public const string ArgSkipAdminCheck = "/skip-adminCheck";
     public const string ArgSkipRegisterTaskScheduler = "/skip-register-task-scheduler";
-    public const string ArgSkipTaskValidaiton = "/skip-task-validation";
+    public const string ArgSkipTaskValidation = "/skip-task-validation";
     public const string ArgDebugConfigPath = "/debug-config-path";
 
     private static readonly string s_taskNamePrefixService = "DrasaTorService";

@@ -223,10 +223,10 @@ namespace SetupInstallGUI
                 var result = WarningMessageDialog.ShowDialog(
                     ZalriTro.Localization.Warnings_Warning,
                     ZalriTro.Localization.Warnings_Warning,
-                    ZalriTro.Localization.Warnings_WordIsRunnningMessage,
+                    ZalriTro.Localization.Warnings_WordIsRunningMessage,
                     Dispatcher,
-                    ZalriTro.Localization.Warnings_RetryCheckWordIsRunnning,
-                    ZalriTro.Localization.Warnings_CancelCheckingWordIsRunnning,
+                    ZalriTro.Localization.Warnings_RetryCheckWordIsRunning,
+                    ZalriTro.Localization.Warnings_CancelCheckingWordIsRunning,
                     mainWindow,
                     ZalriTro.Localization.Warnings_SkipWordCheckAndInstall
                     );

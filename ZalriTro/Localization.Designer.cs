@@ -418,9 +418,9 @@ namespace ZalriTro {
             }
         }
         
-        public static string Warnings_CancelCheckingWordIsRunnning {
+        public static string Warnings_CancelCheckingWordIsRunning {
             get {
-                return ResourceManager.GetString("Warnings_CancelCheckingWordIsRunnning", resourceCulture);
+                return ResourceManager.GetString("Warnings_CancelCheckingWordIsRunning", resourceCulture);
             }
         }
         
@@ -454,9 +454,9 @@ namespace ZalriTro {
             }
         }
         
-        public static string Warnings_RetryCheckWordIsRunnning {
+        public static string Warnings_RetryCheckWordIsRunning {
             get {
-                return ResourceManager.GetString("Warnings_RetryCheckWordIsRunnning", resourceCulture);
+                return ResourceManager.GetString("Warnings_RetryCheckWordIsRunning", resourceCulture);
             }
         }
         
@@ -478,9 +478,9 @@ namespace ZalriTro {
             }
         }
         
-        public static string Warnings_WordIsRunnningMessage {
+        public static string Warnings_WordIsRunningMessage {
             get {
-                return ResourceManager.GetString("Warnings_WordIsRunnningMessage", resourceCulture);
+                return ResourceManager.GetString("Warnings_WordIsRunningMessage", resourceCulture);
             }
         }
     }
