@@ -346,9 +346,9 @@ public class ClickonceInstaller
         try
         {
             s_logger.Info("Deleting ClickOnce cache...");
-            var lad = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            var appFolderPath = Path.Combine(lad, "Apps", "2.0");
-            var backupFolderPath = Path.Combine(lad, "Apps", "backup");
+            var localAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            var appFolderPath = Path.Combine(localAppDataPath, "Apps", "2.0");
+            var backupFolderPath = Path.Combine(localAppDataPath, "Apps", "backup");
             if (Directory.Exists(backupFolderPath))
             {
                 new DirectoryInfo(backupFolderPath).Delete(true);

@@ -46,7 +46,7 @@ namespace SetupInstallGUI.Logic
             cmd.Add($"\"{tempFilePath}\"");
             try
             {
-                var p =
+                var process =
                     ExecuteBytesFileAndWait(Title, string.Join(' ', cmd),
                     Properties.Resources.SetupInstallPreRequirements);
                 var lines = File.ReadAllLines(tempFilePath) ?? new string[] { };
@@ -60,12 +60,12 @@ namespace SetupInstallGUI.Logic
                 // Must match the normal console layout so later messages look as before.
                 SetupInstallCommon.Logging.SwitchCustomCallbackLayout("InstallerDefaultLogger", "UIConsole", SetupInstallCommon.Logging.DefaultLayout);
 
-                if (p.ExitCode == 0)
+                if (process.ExitCode == 0)
                 {
                     logger.Info("Required library installation succeeded.");
                 }
 
-                return p.ExitCode;
+                return process.ExitCode;
             }
             catch (Exception e)
             {
